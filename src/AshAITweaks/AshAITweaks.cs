@@ -13,7 +13,7 @@ using HarmonyPrefix = HarmonyLib.HarmonyPrefix;
 using HarmonyPostfix = HarmonyLib.HarmonyPostfix;
 using MethodType = HarmonyLib.MethodType;
 using System.Linq;
-using RenriMex;
+using NativeKit = RenriMex.NativeKit;
 using Ascent.AI;
 using Ascent.Entities;
 using Ascent.Engine;
