@@ -17,8 +17,6 @@ namespace Dec
         public string DecName { get; set; }
 
         public virtual void PostLoad(Action<string> reporter) { }
-
-        public override string ToString() => DecName;
     }
 
     /// <summary>The registered decs of one type, by name.</summary>
