@@ -83,17 +83,17 @@ internal static class FieldRations
         try
         {
             return i != null
-                && !((Entity)i).IsDestroyed
-                && ((Entity)i).HasComponent<EdibleComponent>();
+                && !i.IsDestroyed
+                && i.HasComponent<EdibleComponent>();
         }
         catch { return false; }
     }
 
     // Only the colony's own, on a map away from home and on their feet.
     internal static bool Away(Agent a) =>
-        a is Human && a.Faction == FactionDecOf.Player && a.Group == null && ((Entity)a).Map != null
-        && ((Entity)a).Map != World.Active?.HomeMap
-        && !((Entity)a).Health.IsDowned && !((Entity)a).Health.IsDead;
+        a is Human && a.Faction == FactionDecOf.Player && a.Group == null && a.Map != null
+        && a.Map != World.Active?.HomeMap
+        && !a.Health.IsDowned && !a.Health.IsDead;
 
     // Hands off when the player has given the drafted one work: a shot or a cover order.
     internal static bool PlayerHolds(Agent a) =>
@@ -107,10 +107,10 @@ internal static class FieldRations
         // downed nor dead counts. Squaring the reach (1600) lets it be compared with squared
         // distances, with no square root per agent.
         float reach = EnemyClearMeters * EnemyClearMeters;
-        foreach (var e in ((Entity)a).Map.GetSpawnedEntities<Agent>())
-            if (!ReferenceEquals(e, a) && !((Entity)e).Health.IsDowned && !((Entity)e).Health.IsDead
+        foreach (var e in a.Map.GetSpawnedEntities<Agent>())
+            if (!ReferenceEquals(e, a) && !e.Health.IsDowned && !e.Health.IsDead
                 && factions.IsRelationshipHostile(e.Faction, a.Faction)
-                && ((Entity)e).PositionWorld.DistanceSquaredTo(((Entity)a).PositionWorld) <= reach)
+                && e.PositionWorld.DistanceSquaredTo(a.PositionWorld) <= reach)
                 return true;
         return false;
     }
@@ -124,19 +124,19 @@ internal static class FieldRations
         if (a.ActiveTask is TaskEat && IsOurs(a.ActiveTask) && Edible(carried)) return carried;
 
         // The pile they put down from the pack is still their food.
-        if (Dropped.TryGetValue(a, out var own) && Edible(own) && ((Entity)own).IsSpawned
-            && ((Entity)own).Map == ((Entity)a).Map && !ReservationManager.IsReservedBySomeoneElse(own, a)) return own;
+        if (Dropped.TryGetValue(a, out var own) && Edible(own) && own.IsSpawned
+            && own.Map == a.Map && !ReservationManager.IsReservedBySomeoneElse(own, a)) return own;
 
         // Only a Human with an inventory can draw a new ration.
         if (a is not Human h || h.Inventory == null) return null;
         // The highest Preferability wins; on a tie, the earlier item in inventory order wins.
         var ration = h.Inventory.StoredItems.Where(Edible)
-            .OrderByDescending(i => ((Entity)i).GetComponent<EdibleComponent>().EdibleProps.Preferability)
+            .OrderByDescending(i => i.GetComponent<EdibleComponent>().EdibleProps.Preferability)
             .FirstOrDefault();
         if (ration == null) return null;
 
         // As many as fill them up, at the ration's own nutrition per one.
-        float nutrition = System.Math.Max(0.05f, ((Entity)ration).GetComponent<EdibleComponent>().EdibleProps.Nutrition);
+        float nutrition = System.Math.Max(0.05f, ration.GetComponent<EdibleComponent>().EdibleProps.Nutrition);
         // Example: food at 0.15 and nutrition 0.3 give ceil(0.85 / 0.3) = 3, clamped to between 1
         // and the stack size. The 0.05 floor on nutrition caps the count at 20 for an empty need.
         int count = System.Math.Clamp(Mathf.CeilToInt((1f - a.Needs.GetNormalizedValue(NeedDecOf.Food)) / nutrition),
@@ -145,7 +145,7 @@ internal static class FieldRations
         // A failed drop or a null pile returns no ration and leaves Dropped unchanged.
         if (!h.Inventory.TryDropItem(ration, count, out var dropped, true, false) || dropped == null)
         {
-            AITweaksMod.Log($"[fieldrations] ⛔ {((Entity)a).ShortNameOrLabel}: dropping {count} {((Entity)ration).ShortNameOrLabel} from the pack failed (dropped {dropped?.ShortNameOrLabel ?? "nothing"}, spawned {((Entity)dropped)?.IsSpawned})");
+            AITweaksMod.Log($"[fieldrations] ⛔ {a.ShortNameOrLabel}: dropping {count} {ration.ShortNameOrLabel} from the pack failed (dropped {dropped?.ShortNameOrLabel ?? "nothing"}, spawned {dropped?.IsSpawned})");
             return null;                 // nothing to eat: they stay as they are
         }
         Dropped.Remove(a);               // ConditionalWeakTable.Add throws on a key already there: drop the old pile first.
@@ -157,19 +157,19 @@ internal static class FieldRations
     internal static void StowLeftover(Agent a)
     {
         if (!Dropped.TryGetValue(a, out var it)) return;
-        if (!Edible(it) || !((Entity)it).IsSpawned) { Dropped.Remove(a); return; }       // eaten or gone: nothing to stow.
+        if (!Edible(it) || !it.IsSpawned) { Dropped.Remove(a); return; }       // eaten or gone: nothing to stow.
         // The pile stays tracked when it is on another map or reserved by someone else, so a later
         // call can try again.
-        if (a is not Human h || h.Inventory == null || ((Entity)it).Map != ((Entity)a).Map
+        if (a is not Human h || h.Inventory == null || it.Map != a.Map
             || ReservationManager.IsReservedBySomeoneElse(it, a)) return;
         if (a.Haul?.HauledItem == it) return;                                   // they came back to it at once: it is theirs again.
-        if (((Entity)it).PositionWorld.DistanceSquaredTo(((Entity)a).PositionWorld) > 3f * 3f) return;   // too far from it to pick it up.
+        if (it.PositionWorld.DistanceSquaredTo(a.PositionWorld) > 3f * 3f) return;   // too far from it to pick it up.
         int whole = it.StackCount;
         if (h.Inventory.GetStorableQuantity(it.ItemDec) < whole) return;        // no room for all of it: none of it is taken up.
         // Only a successful add clears the tracking; a failed add leaves the pile tracked for the
         // next call.
         if (h.Inventory.TryAddToInventory(it, whole, false)) { Dropped.Remove(a); Stowed++;
-            AITweaksMod.Log($"[fieldrations] {((Entity)a).ShortNameOrLabel} put {whole} {((Entity)it).ShortNameOrLabel} back in their pack (stowed {Stowed}).");
+            AITweaksMod.Log($"[fieldrations] {a.ShortNameOrLabel} put {whole} {it.ShortNameOrLabel} back in their pack (stowed {Stowed}).");
         }
     }
 
@@ -187,7 +187,7 @@ internal static class FieldRations
         if (!_announced)
         {
             _announced = true;
-            AITweaksMod.Log($"[fieldrations] ✔ {((Entity)a).ShortNameOrLabel} eats a {((Entity)ration).ShortNameOrLabel} from their pack away from home " +
+            AITweaksMod.Log($"[fieldrations] ✔ {a.ShortNameOrLabel} eats a {ration.ShortNameOrLabel} from their pack away from home " +
                             $"(food {a.Needs.GetNormalizedValue(NeedDecOf.Food):0.00}) — first use; not logged again.");
         }
         return eat;
@@ -216,7 +216,7 @@ internal static class FieldRations
         if (!Spots.TryGetValue(a, out var spot)) return null;
         // A despawned, destroyed or other-map spot reads as none, but its entry in Spots stays
         // until PickUpFloor removes it.
-        return spot != null && spot.IsSpawned && !spot.IsDestroyed && ((Entity)spot).Map == ((Entity)a).Map ? spot : null;
+        return spot != null && spot.IsSpawned && !spot.IsDestroyed && spot.Map == a.Map ? spot : null;
     }
 
     // Still on the ground we laid: an unfinished sleep on one of ours counts as asleep there.
@@ -233,15 +233,15 @@ internal static class FieldRations
         var floorDec = Database<BedDec>.Get(FloorDec);
         // Without the SleepingSpot dec in the database nothing is laid.
         if (floorDec == null) return null;
-        var where = ((Entity)a).PositionWorld.ToMapSpace();
-        var map = ((Entity)a).Map;
+        var where = a.PositionWorld.ToMapSpace();
+        var map = a.Map;
         // Grow-zone tiles are excluded; a map with no zone manager gives an empty set.
         var fields = new HashSet<Vector3I>(map.ZoneManager?.Zones.OfType<GrowZone>().SelectMany(z => z.Positions) ?? Enumerable.Empty<Vector3I>());
         const float square = Mathf.Pi / 2f;
         // Facing snaps to the nearest quarter turn. For example, a Y rotation of 2.0 gives
         // round(2.0 / 1.571) = 1, so yaw 1.571. The bed is spawned with that yaw, and Fits tests
         // the tile it extends into in that direction.
-        float yaw = Mathf.Round(((Entity)a).Rotation.Y / square) * square;
+        float yaw = Mathf.Round(a.Rotation.Y / square) * square;
         var where3 = where;
         // Candidates lie within a (7, 1, 7) extent of the agent's tile and are taken nearest
         // first, so the first fitting, reachable tile is used.
@@ -254,20 +254,20 @@ internal static class FieldRations
             if (floorDec.MakeEntity() is not Bed bed) return null;
             // A spawn that throws is despawned if it got spawned, then counted in Faults, and the
             // search stops rather than trying further tiles.
-            try { ((Entity)bed).Spawn(map, world, new Vector3(0, yaw, 0), false); }
+            try { bed.Spawn(map, world, new Vector3(0, yaw, 0), false); }
             catch (Exception ex)
-            { try { if (((Entity)bed).IsSpawned) ((Entity)bed).Despawn(); } catch { } Faults++;
+            { try { if (bed.IsSpawned) bed.Despawn(); } catch { } Faults++;
               AITweaksMod.Log($"[fieldrations] ⛔ laying a sleeping spot at {tile.Coordinates} threw, taken up again: {ex.Message}"); return null; }
             // Remove comes before Add because Add throws on an existing key; this replaces a stale
             // spot that SpotOf no longer returned.
             Spots.Remove(a); Spots.Add(a, bed);
             Laids.Add(bed, Mark);
             Laid++;
-            AITweaksMod.Log($"[fieldrations] laid a sleeping spot for {((Entity)a).ShortNameOrLabel} at {tile.Coordinates} (laid {Laid}, taken up {TakenUp})");
+            AITweaksMod.Log($"[fieldrations] laid a sleeping spot for {a.ShortNameOrLabel} at {tile.Coordinates} (laid {Laid}, taken up {TakenUp})");
             return bed;
         }
         if (!_noTileSaid) { _noTileSaid = true;
-            AITweaksMod.Log($"[fieldrations] no free ground by {((Entity)a).ShortNameOrLabel} at {where3} to lie down on — first time; not logged again."); }
+            AITweaksMod.Log($"[fieldrations] no free ground by {a.ShortNameOrLabel} at {where3} to lie down on — first time; not logged again."); }
         return null;
     }
 
@@ -276,7 +276,7 @@ internal static class FieldRations
     {
         // The second tile is one step along +Z rotated by yaw and rounded: yaw 0 gives (0, 0, 1),
         // and a quarter turn gives a step along X.
-        var foot = c + new Vector3I((int)Mathf.RoundToInt(new Vector3(0, 0, 1).Rotated(Vector3.Up, yaw).X), 0,
+        var foot = c + new Vector3I(Mathf.RoundToInt(new Vector3(0, 0, 1).Rotated(Vector3.Up, yaw).X), 0,
                                     Mathf.RoundToInt(new Vector3(0, 0, 1).Rotated(Vector3.Up, yaw).Z));
         foreach (var at in new[] { c, foot })
         {
@@ -297,7 +297,7 @@ internal static class FieldRations
         var home = World.Active?.HomeMap;
         var downed = new List<Bed>();
         foreach (var e in Laids)
-            if (e.Key != null && e.Key.IsSpawned && !e.Key.IsDestroyed && ((Entity)e.Key).Map != home) downed.Add(e.Key);
+            if (e.Key != null && e.Key.IsSpawned && !e.Key.IsDestroyed && e.Key.Map != home) downed.Add(e.Key);
         return downed;
     }
 
@@ -307,8 +307,8 @@ internal static class FieldRations
         // Any spawned, undestroyed bed of the SleepingSpot dec standing exactly on that tile
         // matches.
         var lost = map.GetSpawnedEntities<Bed>()
-            .FirstOrDefault(b => b != null && !((Entity)b).IsDestroyed && ((Dec.Dec)((Entity)b).Dec)?.DecName == FloorDec
-                                 && ((Entity)b).PositionWorld.ToMapSpace() == at);
+            .FirstOrDefault(b => b != null && !b.IsDestroyed && b.Dec?.DecName == FloorDec
+                                 && b.PositionWorld.ToMapSpace() == at);
         if (lost == null) return;
         // The first away agent whose sleep task points at this bed adopts it, and the method
         // returns before anything is despawned.
@@ -319,12 +319,12 @@ internal static class FieldRations
                 Spots.Add(a, lost);
                 Laids.AddOrUpdate(lost, Mark);
                 Ours.AddOrUpdate(s, Mark); Interruptible(s);
-                AITweaksMod.Log($"[fieldrations] after the load, {((Entity)a).ShortNameOrLabel} sleeps on the spot we laid at {at}: it is taken up when they rise.");
+                AITweaksMod.Log($"[fieldrations] after the load, {a.ShortNameOrLabel} sleeps on the spot we laid at {at}: it is taken up when they rise.");
                 return;
             }
         // With nobody on it the bed is despawned. If that throws, the error is logged and the
         // success log is skipped.
-        try { ((Entity)lost).Despawn(); TakenUp++; }
+        try { lost.Despawn(); TakenUp++; }
         catch (Exception ex) { AITweaksMod.Log("[fieldrations] ⛔ taking up a saved sleeping spot threw: " + ex.Message); return; }
         AITweaksMod.Log($"[fieldrations] after the load, took up the sleeping spot we laid at {at} (nobody on it).");
     }
@@ -333,14 +333,14 @@ internal static class FieldRations
     internal static void PickUpFloor(Agent a, Task next)
     {
         if (!Spots.TryGetValue(a, out var spot) || spot == null) return;
-        if (next is TaskSleep again && SleepHunger.TaskBed?.GetValue(again) == (object)spot) return;   // that is the same pick, still asleep on it
+        if (next is TaskSleep again && SleepHunger.TaskBed?.GetValue(again) == spot) return;   // that is the same pick, still asleep on it
         // The entry is removed before despawning, so even a despawn that throws leaves the agent
         // with no tracked spot.
         Spots.Remove(a);
         // Only a spot that was still spawned and undestroyed adds to TakenUp.
-        try { if (((Entity)spot).IsSpawned && !((Entity)spot).IsDestroyed) { ((Entity)spot).Despawn(); TakenUp++; } }
+        try { if (spot.IsSpawned && !spot.IsDestroyed) { spot.Despawn(); TakenUp++; } }
         catch (Exception ex) { AITweaksMod.Log("[fieldrations] ⛔ taking up a sleeping spot threw: " + ex.Message); }
-        AITweaksMod.Log($"[fieldrations] took up {((Entity)a).ShortNameOrLabel}'s sleeping spot (next: {next?.GetType().Name ?? "none"}, still spawned {((Entity)spot).IsSpawned}; laid {Laid}, taken up {TakenUp})");
+        AITweaksMod.Log($"[fieldrations] took up {a.ShortNameOrLabel}'s sleeping spot (next: {next?.GetType().Name ?? "none"}, still spawned {spot.IsSpawned}; laid {Laid}, taken up {TakenUp})");
     }
 
     // A sleep on the spot, marked as ours; a fresh one is counted.
@@ -356,7 +356,7 @@ internal static class FieldRations
         if (!_announcedNight)
         {
             _announcedNight = true;
-            AITweaksMod.Log($"[fieldrations] ✔ {((Entity)a).ShortNameOrLabel} sleeps on the ground away from home " +
+            AITweaksMod.Log($"[fieldrations] ✔ {a.ShortNameOrLabel} sleeps on the ground away from home " +
                             $"(sleep {a.Needs.GetNormalizedValue(NeedDecOf.Sleep):0.00}) — first use; not logged again.");
         }
         return sleep;

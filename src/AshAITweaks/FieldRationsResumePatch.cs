@@ -53,7 +53,7 @@ internal static class FieldRationsResumePatch
                 var a = AgentOf(t);
                 // A task whose agent is null or has no map counts under rest and stays
                 // interruptible.
-                if (a != null && ((Entity)a).Map != null && !FieldRations.Away(a)) { FieldRations.Interruptible(t, false); kept++; } else rest++;
+                if (a != null && a.Map != null && !FieldRations.Away(a)) { FieldRations.Interruptible(t, false); kept++; } else rest++;
             }
             catch { }
         }

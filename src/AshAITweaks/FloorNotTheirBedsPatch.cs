@@ -40,7 +40,7 @@ internal static class FloorNotTheirBedsPatch
             task = FieldRations.LayFloor(agent) is { } floor ? FieldRations.Night(agent, floor, true) : null;
             __result = task != null;
             if (!_said) { _said = true;
-                AITweaksMod.Log("[fieldrations] ✔ the game's bed pick for " + ((Entity)agent).ShortNameOrLabel + " away from home became the ground — first use; not logged again."); }
+                AITweaksMod.Log("[fieldrations] ✔ the game's bed pick for " + agent.ShortNameOrLabel + " away from home became the ground — first use; not logged again."); }
         }
         catch (Exception ex)
         {
