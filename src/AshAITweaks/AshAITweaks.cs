@@ -7,11 +7,6 @@
  */
 using System;
 using System.Reflection;
-using Harmony = HarmonyLib.Harmony;
-using HarmonyPatch = HarmonyLib.HarmonyPatch;
-using HarmonyPrefix = HarmonyLib.HarmonyPrefix;
-using HarmonyPostfix = HarmonyLib.HarmonyPostfix;
-using MethodType = HarmonyLib.MethodType;
 using System.Linq;
 using NativeKit = RenriMex.NativeKit;
 using Ascent.AI;
@@ -216,7 +211,7 @@ namespace AshAITweaks
         /// Returning true lets the game's TryGetTaskFor decide; returning false replaces its answer
         /// with the task and __result set here.
         /// </summary>
-        private static bool Prefix(DecisionNode_FightNearbyEnemies __instance, Agent agent, ref Task? task, ref bool __result)
+        private static bool Prefix(DecisionNode_FightNearbyEnemies __instance, Agent agent, ref Task task, ref bool __result)
         {
             try
             {
