@@ -163,7 +163,7 @@ internal static class FieldRations
         if (a is not Human h || h.Inventory == null || it.Map != a.Map
             || ReservationManager.IsReservedBySomeoneElse(it, a)) return;
         if (a.Haul?.HauledItem == it) return;                                   // they came back to it at once: it is theirs again.
-        if (it.PositionWorld.DistanceSquaredTo(a.PositionWorld) > 3f * 3f) return;   // too far from it to pick it up.
+        if (it.PositionWorld.DistanceSquaredTo(a.PositionWorld) > StowReach * StowReach) return;   // too far from it to pick it up.
         int whole = it.StackCount;
         if (h.Inventory.GetStorableQuantity(it.ItemDec) < whole) return;        // no room for all of it: none of it is taken up.
         // Only a successful add clears the tracking; a failed add leaves the pile tracked for the
