@@ -209,7 +209,8 @@ internal static class FieldRations
     internal static bool IsOurSpot(Bed b) => b != null && Laids.TryGetValue(b, out _);
 
     // How close they must stand to a leftover to put it back in the pack.
-    internal const float StowReach = 3f; private static bool _noTileSaid;
+    internal const float StowReach = 3f;
+    private static bool _noTileSaid;
     // The one we laid for them, if it is still spawned on their map.
     internal static Bed SpotOf(Agent a)
     {
@@ -242,11 +243,10 @@ internal static class FieldRations
         // round(2.0 / 1.571) = 1, so yaw 1.571. The bed is spawned with that yaw, and Fits tests
         // the tile it extends into in that direction.
         float yaw = Mathf.Round(a.Rotation.Y / square) * square;
-        var where3 = where;
         // Candidates lie within a (7, 1, 7) extent of the agent's tile and are taken nearest
         // first, so the first fitting, reachable tile is used.
-        foreach (var tile in map.GetTilesAround(where3, new Vector3I(7, 1, 7)).Where(t => t != null && Fits(map, t.Coordinates, yaw, fields))
-                                 .OrderBy(t => t.Coordinates.DistanceSquaredTo(where3)))
+        foreach (var tile in map.GetTilesAround(where, new Vector3I(7, 1, 7)).Where(t => t != null && Fits(map, t.Coordinates, yaw, fields))
+                                 .OrderBy(t => t.Coordinates.DistanceSquaredTo(where)))
         {
             var world = VectorExtensions.ToWorldSpace(tile.Coordinates);
             if (!a.PathFinder.IsPathReachable(world)) continue;      // only ground they can walk to
@@ -267,7 +267,7 @@ internal static class FieldRations
             return bed;
         }
         if (!_noTileSaid) { _noTileSaid = true;
-            AITweaksMod.Log($"[fieldrations] no free ground by {a.ShortNameOrLabel} at {where3} to lie down on — first time; not logged again."); }
+            AITweaksMod.Log($"[fieldrations] no free ground by {a.ShortNameOrLabel} at {where} to lie down on — first time; not logged again."); }
         return null;
     }
 

@@ -189,9 +189,7 @@ namespace AshAITweaks
                 // A true result means the toil has already finished, so only a still-sleeping
                 // animal is checked.
                 if (__result) return;
-                var flow = SleepHunger.ToilAgent;
-                if (flow == null) return;
-                if (!(flow.GetValue(__instance) is Agent a)) return;
+                if (!(SleepHunger.ToilAgent?.GetValue(__instance) is Agent a)) return;
 
                 float hunger = a.Needs.GetNormalizedValue(NeedDecOf.Food);
                 if (hunger > SleepHunger.WakeHungerAtOrBelow) return;
@@ -205,8 +203,7 @@ namespace AshAITweaks
                 if (clk.Wait > 0d) return;
                 clk.Wait = CheckEverySeconds;
 
-                Task chosen;
-                if (!a.AgentDec.BehaviorTree.TryGetTaskFor(a, out chosen)) return;
+                if (!a.AgentDec.BehaviorTree.TryGetTaskFor(a, out Task chosen)) return;
                 if (!(chosen is TaskEat)) return;
                 // Only the toil's result is changed here; the chosen eat task is not assigned by
                 // this call.
