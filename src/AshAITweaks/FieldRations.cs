@@ -201,12 +201,12 @@ internal static class FieldRations
     /// Beds laid here or adopted after a load; IsOurSpot and LaidSpots read it, and entries drop
     /// away with the bed object.
     /// </summary>
-    private static readonly ConditionalWeakTable<Bed, object> Laids = new();
+    private static readonly ConditionalWeakTable<Bed, object> OurSpots = new();
     internal static long Nights, Laid, TakenUp;
     internal static long Faults;
     private static bool _announcedNight;
 
-    internal static bool IsOurSpot(Bed b) => b != null && Laids.TryGetValue(b, out _);
+    internal static bool IsOurSpot(Bed b) => b != null && OurSpots.TryGetValue(b, out _);
 
     // How close they must stand to a leftover to put it back in the pack.
     internal const float StowReach = 3f;
@@ -238,11 +238,11 @@ internal static class FieldRations
         var map = a.Map;
         // Grow-zone tiles are excluded; a map with no zone manager gives an empty set.
         var fields = new HashSet<Vector3I>(map.ZoneManager?.Zones.OfType<GrowZone>().SelectMany(z => z.Positions) ?? Enumerable.Empty<Vector3I>());
-        const float square = Mathf.Pi / 2f;
+        const float quarterTurn = Mathf.Pi / 2f;
         // Facing snaps to the nearest quarter turn. For example, a Y rotation of 2.0 gives
         // round(2.0 / 1.571) = 1, so yaw 1.571. The bed is spawned with that yaw, and Fits tests
         // the tile it extends into in that direction.
-        float yaw = Mathf.Round(a.Rotation.Y / square) * square;
+        float yaw = Mathf.Round(a.Rotation.Y / quarterTurn) * quarterTurn;
         // Candidates lie within a (7, 1, 7) extent of the agent's tile and are taken nearest
         // first, so the first fitting, reachable tile is used.
         foreach (var tile in map.GetTilesAround(where, new Vector3I(7, 1, 7)).Where(t => t != null && Fits(map, t.Coordinates, yaw, fields))
@@ -261,7 +261,7 @@ internal static class FieldRations
             // Remove comes before Add because Add throws on an existing key; this replaces a stale
             // spot that SpotOf no longer returned.
             Spots.Remove(a); Spots.Add(a, bed);
-            Laids.Add(bed, Mark);
+            OurSpots.Add(bed, Mark);
             Laid++;
             AITweaksMod.Log($"[fieldrations] laid a sleeping spot for {a.ShortNameOrLabel} at {tile.Coordinates} (laid {Laid}, taken up {TakenUp})");
             return bed;
@@ -292,13 +292,13 @@ internal static class FieldRations
     // The spots we laid that are still spawned away from home.
     internal static List<Bed> LaidSpots()
     {
-        // Walks the live entries of Laids and leaves out beds that are despawned, destroyed, or on
+        // Walks the live entries of OurSpots and leaves out beds that are despawned, destroyed, or on
         // the home map.
         var home = World.Active?.HomeMap;
-        var downed = new List<Bed>();
-        foreach (var e in Laids)
-            if (e.Key != null && e.Key.IsSpawned && !e.Key.IsDestroyed && e.Key.Map != home) downed.Add(e.Key);
-        return downed;
+        var spots = new List<Bed>();
+        foreach (var e in OurSpots)
+            if (e.Key != null && e.Key.IsSpawned && !e.Key.IsDestroyed && e.Key.Map != home) spots.Add(e.Key);
+        return spots;
     }
 
     // After a load: a saved spot of ours at that place is taken up, unless someone away from home still sleeps on it.
@@ -317,7 +317,7 @@ internal static class FieldRations
             {   // asleep on it when their game stopped: it is theirs now, the way a saved bed is theirs when they sleep on it
                 Spots.Remove(a);
                 Spots.Add(a, lost);
-                Laids.AddOrUpdate(lost, Mark);
+                OurSpots.AddOrUpdate(lost, Mark);
                 Ours.AddOrUpdate(s, Mark); Interruptible(s);
                 AITweaksMod.Log($"[fieldrations] after the load, {a.ShortNameOrLabel} sleeps on the spot we laid at {at}: it is taken up when they rise.");
                 return;

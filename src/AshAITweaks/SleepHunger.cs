@@ -76,7 +76,7 @@ namespace AshAITweaks
             double gainRate = (SleepGainPerSecond * gain - DecayPerHour(agent, sleep) / TickSecondsPerHour) / sleep.Max;
             double foodRate = DecayPerHour(agent, food) / TickSecondsPerHour / food.Max;
 
-            float wakeAt = agent.Needs.GetNormalizedValue(NeedDecOf.Food);
+            float foodNow = agent.Needs.GetNormalizedValue(NeedDecOf.Food);
             // When decay matches or outpaces gain the animal never becomes rested, and 0 is
             // returned so callers treat it as waking hungry.
             if (gainRate <= 0d) return 0f;
@@ -85,7 +85,7 @@ namespace AshAITweaks
             // 0.003 = 200 seconds. Food decay of 0.036 per hour (0.001 per second) takes food from
             // 0.8 to 0.6. The result is not clamped and can go below zero.
             double sleeping = (1d - agent.Needs.GetNormalizedValue(NeedDecOf.Sleep)) / gainRate;
-            return (float)(wakeAt - foodRate * sleeping);
+            return (float)(foodNow - foodRate * sleeping);
         }
 
         private static double DecayPerHour(Agent agent, AgentNeed need)
@@ -146,10 +146,10 @@ namespace AshAITweaks
                 // Only a successful decision that produced a sleep task is considered.
                 if (!__result || !(task is TaskSleep sleep) || SleepHunger.Off) return;
 
-                float hunger = agent.Needs.GetNormalizedValue(NeedDecOf.Food);
-                if (hunger <= SleepHunger.HungryBelow)        // already hungry: left to the game
+                float food = agent.Needs.GetNormalizedValue(NeedDecOf.Food);
+                if (food <= SleepHunger.HungryBelow)          // already hungry: left to the game
                     return;
-                if (hunger >= SleepHunger.FullEnoughToSleep)  // full enough to sleep
+                if (food >= SleepHunger.FullEnoughToSleep)    // full enough to sleep
                     return;
 
                 // Example: food 0.5 now and a predicted 0.2 at wake is at or below 0.3, so an eat
@@ -191,8 +191,8 @@ namespace AshAITweaks
                 if (__result) return;
                 if (!(SleepHunger.ToilAgent?.GetValue(__instance) is Agent a)) return;
 
-                float hunger = a.Needs.GetNormalizedValue(NeedDecOf.Food);
-                if (hunger > SleepHunger.WakeHungerAtOrBelow) return;
+                float food = a.Needs.GetNormalizedValue(NeedDecOf.Food);
+                if (food > SleepHunger.WakeHungerAtOrBelow) return;
                 if (SleepHunger.Off) return;
 
                 // A new clock starts at 0, so the first check runs at once and later ones every 5
@@ -208,7 +208,7 @@ namespace AshAITweaks
                 // Only the toil's result is changed here; the chosen eat task is not assigned by
                 // this call.
                 __result = true;
-                SleepHunger.AnnounceWake(a, hunger);
+                SleepHunger.AnnounceWake(a, food);
             }
             catch { /* never break a decision pass */ }
         }
